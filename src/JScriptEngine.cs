@@ -190,7 +190,7 @@ namespace CalreRex.Engine.Container
                         var result = _jsEngine.Invoke("serialize");
                         // A script without serialize, or one returning undefined, yields null for
                         // the caller.
-                        if (result == null || result.IsUndefined())
+                        if (result == null || result.IsUndefined() || result.IsNull())
                             return null;
 
                         return result.ToString();
