@@ -60,13 +60,13 @@ namespace CalreRex.Engine.Tests
 
         static string?[] Seen(JScriptEngine engine) => JsonSerializer.Deserialize<string?[]>(engine.Serialize()!)!;
 
-        static string Console(Action action)
+        static string CaptureConsole(Action action)
         {
-            var original = System.Console.Out;
+            var original = Console.Out;
             var output = new StringWriter();
-            System.Console.SetOut(output);
+            Console.SetOut(output);
             try { action(); }
-            finally { System.Console.SetOut(original); }
+            finally { Console.SetOut(original); }
             return output.ToString();
         }
 
@@ -78,6 +78,7 @@ namespace CalreRex.Engine.Tests
             Assert.Equal(new[] { _id.ToString(), "abc", null }, Seen(engine));
 
             var otherHub = new RecordingHub();
+            // Disposing `other` would end the shared engine; its finalizer leaves it alone.
             var other = Create("class Engine { trigger() {} }");
             Assert.False(other.Initialize(Guid.NewGuid(), "other", "", otherHub));
             Trigger(other, "broadcast");
@@ -137,7 +138,7 @@ namespace CalreRex.Engine.Tests
         public void ConsoleLogWritesToTheConsole()
         {
             using var engine = Start();
-            Assert.Contains("hello from the script", Console(() => Trigger(engine, "log")));
+            Assert.Contains("hello from the script", CaptureConsole(() => Trigger(engine, "log")));
         }
 
         [Fact]
@@ -154,18 +155,18 @@ namespace CalreRex.Engine.Tests
         public void AThrowingConstructorIsLoggedAndRethrownAndLeavesNoGame()
         {
             using var engine = Create("class Engine { constructor() { throw new Error('boom'); } }");
-            var output = Console(() => Assert.ThrowsAny<Exception>(() => engine.Initialize(_id, "key", "", _hub)));
+            var output = CaptureConsole(() => Assert.ThrowsAny<Exception>(() => engine.Initialize(_id, "key", "", _hub)));
             Assert.Contains("Error initializing JavaScript engine", output);
             Assert.Throws<InvalidOperationException>(() => Trigger(engine, "move"));
             Assert.Throws<InvalidOperationException>(() => engine.Serialize());
-            Assert.Empty(Console(() => engine.Tick(DateTime.UtcNow)));
+            Assert.Empty(CaptureConsole(() => engine.Tick(DateTime.UtcNow)));
         }
 
         [Fact]
         public void AnErrorInsideTriggerIsLoggedAndNotThrown()
         {
             using var engine = Start();
-            Assert.Contains("Error in trigger method", Console(() => Trigger(engine, "bad")));
+            Assert.Contains("Error in trigger method", CaptureConsole(() => Trigger(engine, "bad")));
             Assert.Empty(_hub.Calls);
         }
     }
