@@ -144,11 +144,11 @@ namespace CalreRex.Engine.Tests
         [Fact]
         public void DisposeLetsANewGameStart()
         {
-            Start().Dispose();
-            using var engine = Create(GameScript);
-            var id = Guid.NewGuid();
-            Assert.True(engine.Initialize(id, "key", "", _hub));
-            Assert.Equal(id.ToString(), Seen(engine)[0]);
+            using (var first = Start())
+                Trigger(first, "move");
+
+            using var engine = Start();
+            Assert.Equal(new[] { _id.ToString(), "key", null }, Seen(engine));
         }
 
         [Fact]
