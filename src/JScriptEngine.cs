@@ -16,6 +16,7 @@ namespace CalreRex.Engine.Container
         private ICalreRexHub _gameHub;
         private static Jint.Engine _jsEngine;
         private bool disposedValue;
+        private bool _ownsJsEngine;
         private readonly string _scriptPath;
 
         public JScriptEngine(string scriptPath)
@@ -85,13 +86,13 @@ namespace CalreRex.Engine.Container
                             return null;
 					        }};");
 
-                        // The id and key are filled in before the script is inserted, so "{1}" or
-                        // "{2}" inside the script text stays as written.
+                        // The id, key and state are filled in before the script is inserted, and the
+                        // script only in place of the template's own {0}, which comes before them, so
+                        // "{0}".."{3}" inside the script text stays as written.
                         sb.Replace("{1}", id.ToString());
                         // Single quotes are removed because the key sits inside a '...' literal;
                         // "ab'c" becomes "abc".
                         sb.Replace("{2}", apiKey.Replace("'", ""));
-                        sb.Replace("{0}", script);
                         if (string.IsNullOrEmpty(state))
                         {
                             // The backticks are replaced along with the placeholder, so the
@@ -105,16 +106,20 @@ namespace CalreRex.Engine.Container
                             // reads back the original text.
                             sb.Replace("{3}", state.Replace("\\", "\\\\").Replace("`", "\\`").Replace("$", "\\$"));
                         }
+                        sb.Replace("{0}", script, 0, sb.ToString().IndexOf("{0}") + 3);
 
-                        // A throw here is logged and rethrown, and _jsEngine stays assigned, so
-                        // later calls still see an engine.
+                        // A throw here is logged and rethrown, and _jsEngine is cleared, so a
+                        // later Initialize can build a new engine.
                         _jsEngine.Execute(sb.ToString());
+                        _ownsJsEngine = true;
                         return true;
                     }
                     catch (Exception ex)
                     {
                         var err = ex.ToString();
                         ConsoleLog($"Error initializing JavaScript engine: {err}");
+                        _jsEngine?.Dispose();
+                        _jsEngine = null;
                         throw;
                     }
                 }
@@ -249,7 +254,7 @@ namespace CalreRex.Engine.Container
 
         /// <summary>
         /// The finalizer path (disposing false) leaves the shared engine alone; only an explicit
-        /// Dispose releases it.
+        /// Dispose of the instance whose Initialize built it releases it.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -257,7 +262,7 @@ namespace CalreRex.Engine.Container
             {
                 if (!disposedValue)
                 {
-                    if (disposing)
+                    if (disposing && _ownsJsEngine)
                     {
                         _jsEngine?.Dispose();
                         // Clearing the static field lets a later Initialize build a new engine.

@@ -78,11 +78,14 @@ namespace CalreRex.Engine.Tests
             Assert.Equal(new[] { _id.ToString(), "abc", null }, Seen(engine));
 
             var otherHub = new RecordingHub();
-            // Disposing `other` would end the shared engine; its finalizer leaves it alone.
-            var other = Create("class Engine { trigger() {} }");
-            Assert.False(other.Initialize(Guid.NewGuid(), "other", "", otherHub));
-            Trigger(other, "broadcast");
-            Assert.Equal(3, _hub.Calls.Count);
+            using (var other = Create("class Engine { trigger() {} }"))
+            {
+                Assert.False(other.Initialize(Guid.NewGuid(), "other", "", otherHub));
+                Trigger(other, "broadcast");
+            }
+            // Disposing `other`, which does not own the engine, leaves the game running.
+            Trigger(engine, "broadcast");
+            Assert.Equal(6, _hub.Calls.Count);
             Assert.Empty(otherHub.Calls);
         }
 
@@ -111,6 +114,10 @@ namespace CalreRex.Engine.Tests
 
             using (var engine = Start("class Engine { trigger() {} }"))
                 Assert.Null(engine.Serialize());
+
+            // "{3}" in the script stays as written and is not replaced by the state.
+            using (var engine = Start("class Engine { serialize() { return '{3}'; } }", state))
+                Assert.Equal("{3}", engine.Serialize());
         }
 
         [Fact]
@@ -157,9 +164,11 @@ namespace CalreRex.Engine.Tests
             using var engine = Create("class Engine { constructor() { throw new Error('boom'); } }");
             var output = CaptureConsole(() => Assert.ThrowsAny<Exception>(() => engine.Initialize(_id, "key", "", _hub)));
             Assert.Contains("Error initializing JavaScript engine", output);
-            Assert.Throws<InvalidOperationException>(() => Trigger(engine, "move"));
-            Assert.Throws<InvalidOperationException>(() => engine.Serialize());
-            Assert.Empty(CaptureConsole(() => engine.Tick(DateTime.UtcNow)));
+            Assert.Null(engine.Serialize());
+
+            // The failed engine is dropped, so a new game can start.
+            using var next = Start();
+            Assert.Equal(new[] { _id.ToString(), "key", null }, Seen(next));
         }
 
         [Fact]
