@@ -45,25 +45,25 @@ namespace CalreRex.Engine.Container
                     {
                         var script = File.ReadAllText(_scriptPath);
                         _jsEngine = new Jint.Engine();
-                        _jsEngine.SetValue("broadcastToHost", new Action<string, string, ExpandoObject>((g, eventName, options) =>
+                        _jsEngine.SetValue("broadcastToHost", new Action<string, string, ExpandoObject>((gameId, eventName, options) =>
                         {
-                            BroadcastEngineToHost(g, eventName, options);
+                            BroadcastEngineToHost(gameId, eventName, options);
                         }));
-                        _jsEngine.SetValue("broadcastToPlayer", new Action<string, string, string, ExpandoObject>((h, playerId, eventName, options) =>
+                        _jsEngine.SetValue("broadcastToPlayer", new Action<string, string, string, ExpandoObject>((gameId, playerId, eventName, options) =>
                         {
-                            BroadcastEngineToPlayer(h, playerId, eventName, options);
+                            BroadcastEngineToPlayer(gameId, playerId, eventName, options);
                         }));
-                        _jsEngine.SetValue("broadcastToPlayers", new Action<string, string, ExpandoObject>((n, eventName, options) =>
+                        _jsEngine.SetValue("broadcastToPlayers", new Action<string, string, ExpandoObject>((gameId, eventName, options) =>
                         {
-                            BroadcastEngineToPlayers(n, eventName, options);
+                            BroadcastEngineToPlayers(gameId, eventName, options);
                         }));
-                        _jsEngine.SetValue("setToLeaderboard", new Action<string, string, Guid, double>((o, leaderboardName, playerId, score) =>
+                        _jsEngine.SetValue("setToLeaderboard", new Action<string, string, Guid, double>((gameId, leaderboardName, playerId, score) =>
                         {
-                            SetFromEngineToLeaderboard(o, leaderboardName, playerId, score);
+                            SetFromEngineToLeaderboard(gameId, leaderboardName, playerId, score);
                         }));
-                        _jsEngine.SetValue("syncPlayerSessions", new Action<string>((p) =>
+                        _jsEngine.SetValue("syncPlayerSessions", new Action<string>((gameId) =>
                         {
-                            SyncPlayerSessions(p);
+                            SyncPlayerSessions(gameId);
                         }));
                         _jsEngine.SetValue("consoleLog", new Action<string>((message) =>
                         {
